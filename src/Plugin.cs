@@ -126,7 +126,16 @@ namespace CartRadio
             botPitch = Config.Bind("DJ", "BotVoicePitch", 0.55f,
                 new ConfigDescription("Pitch of the deep repo-bot voice (\"BOT:\" lines), relative to the DJ.",
                     new AcceptableValueRange<float>(0.2f, 2f)));
+            onAirKey = Config.Bind("OnAir", "Key", KeyCode.O, "Puts the radio on air through your voice chat, or takes it off.");
+            onAirVolume = Config.Bind("OnAir", "Volume", 0.35f, new ConfigDescription("Radio loudness in your voice chat.",
+                new AcceptableValueRange<float>(0.05f, 1f)));
+            onAirLouderKey = Config.Bind("OnAir", "LouderKey", KeyCode.RightBracket, "Turns the radio up in your voice chat.");
+            onAirQuieterKey = Config.Bind("OnAir", "QuieterKey", KeyCode.LeftBracket, "Turns the radio down in your voice chat.");
+            echoTestKey = Config.Bind("OnAir", "EchoTestKey", KeyCode.P, "Lets you hear what the others hear while on air.");
             instance = this;
+            // Voice chat turns transmitting off while the player isn't talking; on air keeps it on.
+            new Harmony("CartFM.Radio").Patch(AccessTools.Method(typeof(PlayerVoiceChat), "Update"),
+                postfix: new HarmonyMethod(typeof(Plugin), nameof(KeepTransmitting)));
 
             string root = Path.GetDirectoryName(Info.Location);
             Directory.CreateDirectory(Path.Combine(root, "music"));
@@ -322,6 +331,8 @@ namespace CartRadio
             }
 
             if (playlist.Count == 0) return;
+            OnAirKeys();
+            OnAirTick();
 
             if ((scanTimer -= Time.deltaTime) <= 0)
             {
