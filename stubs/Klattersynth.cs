@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Strobotnik.Klattersynth
 {
-    public enum VoicingSource { natural, noise }
+    public enum VoicingSource { natural }
 
     public class Speech : MonoBehaviour
     {

@@ -29,7 +29,7 @@ namespace Photon.Realtime
         public int ActorNumber;
     }
 
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others }
 
     public class RaiseEventOptions
     {

@@ -202,7 +202,7 @@ namespace UnityEngine
     }
 
     public enum AudioType { UNKNOWN, WAV, OGGVORBIS, MPEG }
-    public enum AudioRolloffMode { Logarithmic, Linear }
+    public enum AudioRolloffMode { Linear }
 
     public class AudioSource : Component
     {
