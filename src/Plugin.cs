@@ -183,7 +183,7 @@ namespace CartRadio
             {
                 bitLines.Clear();
                 djTalking = false;
-                foreach (Radio radio in radios.Values) radio.dj?.stop(true);
+                foreach (Radio radio in radios.Values) if (radio.dj != null) radio.dj.stop(true);
             }
             lastHostMessage = Time.time;
             string text = d[1] as string ?? "";
@@ -439,7 +439,7 @@ namespace CartRadio
         {
             currentClip = null;
             mixer.StopMusic();
-            foreach (Radio radio in radios.Values) radio.music?.Stop();
+            foreach (Radio radio in radios.Values) if (radio.music != null) radio.music.Stop();
         }
 
         // The DJ (or bot, or panic) says a line: recorded if a matching file
@@ -453,7 +453,7 @@ namespace CartRadio
             // lower-cased line. Files in voice/ must be named with that key.
             if (voiceLines.TryGetValue(VoiceKey(speaker, line), out AudioClip clip))
             {
-                foreach (Radio radio in radios.Values) radio.djAudio?.PlayOneShot(clip);
+                foreach (Radio radio in radios.Values) if (radio.djAudio != null) radio.djAudio.PlayOneShot(clip);
                 mixer.PlayShot(clip, djVolume.Value);
                 return clip.length;
             }
@@ -477,7 +477,7 @@ namespace CartRadio
                 Log.LogWarning($"Sound effect '{name}' not found in the sfx folder.");
                 return 0;
             }
-            foreach (Radio radio in radios.Values) radio.music?.PlayOneShot(clip, sfxVolume.Value);
+            foreach (Radio radio in radios.Values) if (radio.music != null) radio.music.PlayOneShot(clip, sfxVolume.Value);
             mixer.PlayShot(clip, sfxVolume.Value);
             return clip.length;
         }
@@ -604,6 +604,10 @@ namespace CartRadio
                 recorder.RestartRecording();
                 onAirRecorder = recorder;
                 lastDspTime = AudioSettings.dspTime;
+                // The mix starts now, with the song where the carts are: effects and lines played
+                // off air are dropped, not sent all at once.
+                mixer.Clear();
+                if (currentClip != null) mixer.PlayMusic(currentClip, Time.time - songStart);
             }
 
             double now = AudioSettings.dspTime;

@@ -217,14 +217,19 @@ namespace UnityEngine
         // Printed at the end of the frame, from the time set after Play.
         public void Play() { if (!starting.Contains(this)) starting.Add(this); }
 
+        // As in Unity, a destroyed source can't be used.
         public void Stop()
         {
+            if (this == null) throw new InvalidOperationException($"{name} was destroyed.");
             starting.Remove(this);
             Engine.Print($"{gameObject.path} stops");
         }
 
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1) =>
+        public void PlayOneShot(AudioClip clip, float volumeScale = 1)
+        {
+            if (this == null) throw new InvalidOperationException($"{name} was destroyed.");
             Engine.Print($"{gameObject.path} plays {clip.name} once at volume {volume * volumeScale:0.00}{(mute ? " (muted)" : "")}");
+        }
     }
 
     public static class AudioSettings

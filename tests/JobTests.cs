@@ -56,7 +56,7 @@ namespace CartRadio.Tests
         public void CartRadios_JoinTheRunningSong_WithTheDJPitch_AndGoWithTheirCart()
         {
             using var station = new Station("(sfx horn)", "[DJ]\nPitch = 150", "alpha.wav");
-            station.Wav("music/alpha.wav", 2);
+            station.Wav("music/alpha.wav", 1.8f);
             station.Wav("sfx/horn.wav", 0.5f);
             PhysGrabCart first = station.Cart("Cart 1");
             station.Start();
@@ -72,12 +72,14 @@ namespace CartRadio.Tests
             Assert.All(UnityEngine.Object.FindObjectsOfType<Speech>().Where(s => s.name == "Cart Radio DJ"),
                 dj => Assert.Equal(150, dj.voiceBaseFrequency));
 
+            // The song ends at 2.82 s, before the next scan drops the first cart's radio.
             UnityEngine.Object.Destroy(first.gameObject);
             int before = station.Log.Length;
             station.Run(2);
             string after = station.Log.Substring(before);
+            Assert.Contains("Cart 2/Cart Radio stops", after);
             Assert.Contains("Cart 2/Cart Radio plays horn", after);
-            Assert.DoesNotContain("Cart 1/Cart Radio plays horn", after);
+            Assert.DoesNotContain("Cart 1/", after);
         }
 
         [Fact]
@@ -244,14 +246,17 @@ namespace CartRadio.Tests
         [Fact]
         public void OnAir_FeedsTheRadioToVoiceChat_At24kHz_UntilTheMicComesBack()
         {
-            using var station = new Station(null, "", "tone.wav");
+            using var station = new Station("(sfx horn)", "", "tone.wav");
             station.Wav("music/tone.wav", 10, 22050, 440);
+            station.Wav("sfx/horn.wav", 0.5f);
             PhotonNetwork.InRoom = PhotonNetwork.IsMasterClient = true;
             PhotonNetwork.MasterClient = new Player { ActorNumber = 1 };
             var voice = new GameObject("Player Voice Chat").AddComponent<PlayerVoiceChat>();
             Recorder recorder = Traverse.Create(voice).Field<Recorder>("recorder").Value;
             station.Cart();
             station.Start();
+            // The opening bit plays the horn before going on air, and the song starts at 1.02 s.
+            station.Run(1.5f);
             station.Run(0.5f, KeyCode.O);
             station.Run(0.5f, KeyCode.RightBracket);
             station.Run(1, KeyCode.P);
