@@ -353,7 +353,7 @@ namespace CartRadio
 
             // On air, the carts go non-positional and only the first radio in the dictionary stays
             // audible, so the mix isn't heard once per cart.
-            bool unheardVan = true;
+            bool firstRadio = true;
             foreach (Radio radio in radios.Values)
             {
                 if (radio.music == null) continue;
@@ -363,8 +363,8 @@ namespace CartRadio
                 radio.djAudio.volume = Mathf.Min(1f, volume.Value * 1.6f * djVolume.Value);
                 radio.music.maxDistance = radio.djAudio.maxDistance = hearingDistance.Value;
                 radio.music.spatialBlend = radio.djAudio.spatialBlend = onAir ? 0f : 1f;
-                radio.music.mute = radio.djAudio.mute = !radioOn.Value || onAir && !unheardVan;
-                unheardVan = false;
+                radio.music.mute = radio.djAudio.mute = !radioOn.Value || onAir && !firstRadio;
+                firstRadio = false;
             }
         }
 
