@@ -613,12 +613,12 @@ namespace CartRadio
             double now = AudioSettings.dspTime;
             // Mixer output runs at 24 kHz, capped at 12000 samples (0.5 s) per call. For example,
             // 20 ms elapsed gives 480 samples.
-            int samples = Mathf.Min((int)((now - lastDspTime) * 24000), 12000);
+            int samples = Mathf.Min((int)((now - lastDspTime) * RadioPusher.Rate), 12000);
             if (samples > 0)
             {
                 // Advancing by exactly the samples rendered carries any fraction of a sample into
                 // the next call.
-                lastDspTime += samples / 24000d;
+                lastDspTime += (double)samples / RadioPusher.Rate;
                 // Past half a second missed was a pause; never send the whole
                 // backlog at once.
                 if (now - lastDspTime > 0.5) lastDspTime = now;
