@@ -89,7 +89,7 @@ namespace CartRadio
         }
         private readonly Dictionary<PhysGrabCart, Radio> radios = new Dictionary<PhysGrabCart, Radio>();
         private float scanTimer;
-        private UnityEngine.GUIStyle onAirStyle;
+        private GUIStyle onAirStyle;
 
         // Host+clients: the master client's timeline is broadcast to
         // everyone else, as it would be in any live studio.
@@ -263,7 +263,7 @@ namespace CartRadio
         private static IEnumerator LoadClips(string folder, Action<AudioClip> loaded)
         {
             foreach (string file in Directory.GetFiles(folder).Where(f => AudioTypeOf(f) != AudioType.UNKNOWN).OrderBy(f => f))
-                using (UnityWebRequest request = UnityWebRequestMultimedia.GetAudioClip(new System.Uri(file).AbsoluteUri, AudioTypeOf(file)))
+                using (UnityWebRequest request = UnityWebRequestMultimedia.GetAudioClip(new Uri(file).AbsoluteUri, AudioTypeOf(file)))
                 {
                     yield return request.SendWebRequest();
                     if (request.result != UnityWebRequest.Result.Success) { Log.LogWarning($"Couldn't load {Path.GetFileName(file)}: {request.error}"); continue; }
@@ -651,13 +651,13 @@ namespace CartRadio
 
         private void OnGUI()
         {
-            if (onAirStyle == null) onAirStyle = new UnityEngine.GUIStyle(UnityEngine.GUI.skin.label)
+            if (onAirStyle == null) onAirStyle = new GUIStyle(GUI.skin.label)
             {
-                fontSize = 16, fontStyle = UnityEngine.FontStyle.Bold
+                fontSize = 16, fontStyle = FontStyle.Bold
             };
             // Volume indicator
             if (Time.time < volumeMessageUntil)
-                UnityEngine.GUI.Label(new UnityEngine.Rect(16, 40, 500, 30),
+                GUI.Label(new Rect(16, 40, 500, 30),
                     $"Cart FM volume (just for you): {Mathf.RoundToInt(volume.Value * 100)}%   [{volumeDownKey.Value}] [{volumeUpKey.Value}]", onAirStyle);
             // On-air indicator
             if (!onAir && Time.time > onAirMessageUntil) return;
@@ -669,9 +669,9 @@ namespace CartRadio
                     ? $"   ECHO TEST ON: you hear what others hear [{echoTestKey.Value}]"
                     : $"   [{echoTestKey.Value}] echo test";
             else if (onAir) message += "   (waiting for voice chat: needs a multiplayer lobby)";
-            UnityEngine.GUI.color = onAir ? new UnityEngine.Color(1f, 0.35f, 0.35f) : UnityEngine.Color.white;
-            UnityEngine.GUI.Label(new UnityEngine.Rect(16, 12, 700, 30), message, onAirStyle);
-            UnityEngine.GUI.color = UnityEngine.Color.white;
+            GUI.color = onAir ? new Color(1f, 0.35f, 0.35f) : Color.white;
+            GUI.Label(new Rect(16, 12, 700, 30), message, onAirStyle);
+            GUI.color = Color.white;
         }
 
         // A source and a DJ for every cart that doesn't have them yet
